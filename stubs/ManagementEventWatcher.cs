@@ -30,17 +30,18 @@ namespace System.Management
     public class ManagementEventWatcher
     {
         readonly WqlEventQuery query;
+        readonly RegistryHive hive;
 
         public event EventArrivedEventHandler EventArrived;
 
         public ManagementEventWatcher(WqlEventQuery query)
         {
             this.query = query;
+            hive = (RegistryHive)Enum.Parse(typeof(RegistryHive), query.Conditions["Hive"].Replace("HKEY_", "").Replace("_", ""), true);
         }
 
         object Read()
         {
-            RegistryHive hive = (RegistryHive)Enum.Parse(typeof(RegistryHive), query.Conditions["Hive"].Replace("HKEY_", "").Replace("_", ""), true);
             using (RegistryKey key = RegistryKey.OpenBaseKey(hive, RegistryView.Default).OpenSubKey(query.Conditions["KeyPath"]))
                 return key?.GetValue(query.Conditions["ValueName"]);
         }
