@@ -137,8 +137,8 @@ namespace OmApSvcBroker.CS
                 }
             }
             //檢查EC Mem
-            BitArray Read_Flag_Of_WinAndFnKeyChange_Location = new BitArray(MSI_App_Service_ReadMemory(Flag_Of_WinAndFnKeyChange));//讀出該regsiter
-            BitArray bits = new BitArray(MSI_App_Service_ReadMemory(Flag_Of_WinAndFnKeyChange));//讀出該regsiter
+            BitArray Read_Flag_Of_WinAndFnKeyChange_Location = new BitArray(MSI_App_Service_ReadMemory(Flag_Of_WinAndFnKeyChange) ?? new byte[4]);//讀出該regsiter
+            BitArray bits = new BitArray(MSI_App_Service_ReadMemory(Flag_Of_WinAndFnKeyChange) ?? new byte[4]);//讀出該regsiter
             return bits[4];//回傳第5個bit的值
         }
 
@@ -150,6 +150,8 @@ namespace OmApSvcBroker.CS
             byte[] buffer = BitConverter.GetBytes(0);
             if (!MainWindow.bool_SupportNewEC)
                 buffer = MSI_App_Service_ReadMemory(Flag_Of_WinAndFnKeyChange);//讀出該regsiter
+            if (buffer == null)
+                return;
 
 
             if (isNewWinFnKeyFunction)
@@ -302,11 +304,13 @@ namespace OmApSvcBroker.CS
                     Thread.Sleep(1000);
                     readRamData = NativeNamedPipeClient.ReadMemory(EcRamAddress, out bPipeConnect);
                 }
+                if (!bPipeConnect)
+                    return null;
             }
 
             catch
             {
-                readRamData = 0x00;
+                return null;
             }
 
             return (BitConverter.GetBytes(readRamData));
@@ -366,7 +370,7 @@ namespace OmApSvcBroker.CS
 
                 }
             }
-            return 0x00;
+            throw new InvalidOperationException("EC memory read failed");
 
 
         }
@@ -376,7 +380,7 @@ namespace OmApSvcBroker.CS
         {
             UInt32 ECData = MSI_App_Service_ReadMemoryEC(0xFC00082C);
 
-            ECData--;
+            ECData = isChangeValue ? ECData | 0x01 : ECData & 0xFE;
             MSI_App_Service_WriteMemory(0xFC00082C, ECData);
         }
 
@@ -509,7 +513,7 @@ namespace OmApSvcBroker.CS
             MonitorOff_ModernStandby
         }
 
-        public static void SetWMIValue(ControlType CT, bool OnOff, int int_value = 0)
+        public static void SetWMIValue(ControlType CT, bool OnOff, int int_value = 0, int retry = 0)
         {
             if (MainWindow.bool_SupportNewEC)
             {
@@ -613,7 +617,8 @@ namespace OmApSvcBroker.CS
                     Cfunction.Log("[Error] WMI 2.0 Exception: " + ex.Message.ToString());
                     Thread.Sleep(40);
                     Cfunction.Log("Reset status: " + CT.ToString() + "," + OnOff.ToString() + "," + int_value.ToString());
-                    SetWMIValue(CT, OnOff, int_value);
+                    if (retry < 3)
+                        SetWMIValue(CT, OnOff, int_value, retry + 1);
                 }
             }
             else

@@ -1,3 +1,5 @@
+using System.IO;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace OmApSvcBroker.Tests
@@ -18,6 +20,18 @@ namespace OmApSvcBroker.Tests
 
                 device.Run("WMI", "WLAN", "0");
                 Assert.Equal(0x01, device.Bytes("EC.ram", 256)[KeyWmiTurnOnOff]);
+            }
+        }
+
+        [Fact]
+        public void DeviceSwitchOnNewEcThatKeepsFailingGivesUp()
+        {
+            using (var device = new Device())
+            {
+                device.Set(Device.GeneralSetting, "SupportNewEC", "1");
+                Directory.CreateDirectory(Path.Combine(device.Dir, "EC.ram"));
+
+                Assert.True(Task.Run(() => device.Run("WMI", "WLAN", "1")).Wait(20000));
             }
         }
 

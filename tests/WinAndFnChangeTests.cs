@@ -142,15 +142,17 @@ namespace OmApSvcBroker.Tests
         }
 
         [Fact]
-        public void QcLowersItsEcRegisterByOne()
+        public void QcSetsAndClearsBit0OfItsEcRegister()
         {
             using (var device = new Device())
             {
-                device.SetEc(QcRegister, 5);
+                device.SetEc(QcRegister, 0x26);
 
                 device.Run("QC", "1");
+                Assert.Equal(0x27, device.Bytes("EC.ram", 256)[QcRegister]);
 
-                Assert.Equal(4, device.Bytes("EC.ram", 256)[QcRegister]);
+                device.Run("QC", "0");
+                Assert.Equal(0x26, device.Bytes("EC.ram", 256)[QcRegister]);
             }
         }
     }
