@@ -36,16 +36,16 @@ namespace OmApSvcBroker.CS
 
             try
             {
-                byte[] distance = new byte[4096];
-                int sizereturn = GetUEFIVariableEx("MsiDCVarData", "{DD96BAAF-145E-4F56-B1CF-193256298E99}", distance);
-                if (sizereturn == 0)
+                byte[] data = new byte[4096];
+                int size = GetUEFIVariableEx("MsiDCVarData", "{DD96BAAF-145E-4F56-B1CF-193256298E99}", data);
+                if (size == 0)
                 {
                     currentValue = !Get_EC_Mem_Flag_Of_WinAndFnKeyChange();
                     isNewWinFnKeyFunction = false;
                     return currentValue;
                 }
 
-                if (distance[0] != 0)
+                if (data[0] != 0)
                 {
                     currentValue = false;
                     if (currentValue != !Get_EC_Mem_Flag_Of_WinAndFnKeyChange())
@@ -62,21 +62,21 @@ namespace OmApSvcBroker.CS
                     }
                 }
 
-                if (distance[1] == 0)
+                if (data[1] == 0)
                 {
-                    distance[1] = (byte)1;
-                    SetUEFIVariableEx("MsiDCVarData", "{DD96BAAF-145E-4F56-B1CF-193256298E99}", distance, sizereturn);
+                    data[1] = (byte)1;
+                    SetUEFIVariableEx("MsiDCVarData", "{DD96BAAF-145E-4F56-B1CF-193256298E99}", data, size);
                 }
 
-                if (distance[2] != 0)
+                if (data[2] != 0)
                 {
                     isSupport_QC3 = true;
                 }
 
-                if (distance[4] != 0)
+                if (data[4] != 0)
                 {
                     isSupport_Tile = true;
-                    if (distance[4] == 2)
+                    if (data[4] == 2)
                     {
                         status_Tile = false;
                     }
@@ -86,9 +86,9 @@ namespace OmApSvcBroker.CS
                     }
                 }
 
-                if(distance[5] != 0)
+                if(data[5] != 0)
                 {                    
-                    byte gpu_functions_byte = distance[5];
+                    byte gpu_functions_byte = data[5];
                     
                     if((gpu_functions_byte & 0b00010000) == 0b00010000) // 0x10
                     {
@@ -156,20 +156,20 @@ namespace OmApSvcBroker.CS
 
             if (isNewWinFnKeyFunction)
             {
-                byte[] distance = new byte[4096];
-                int sizereturn = GetUEFIVariableEx("MsiDCVarData", "{DD96BAAF-145E-4F56-B1CF-193256298E99}", distance);
+                byte[] data = new byte[4096];
+                int size = GetUEFIVariableEx("MsiDCVarData", "{DD96BAAF-145E-4F56-B1CF-193256298E99}", data);
                 int newbyte = buffer[0];
                 int newValue = 0;
                 if (isChangeLoacation == false)
                 {
                     if (isChangeKey)
                     {
-                        distance[0] = (byte)0;
+                        data[0] = (byte)0;
                         newValue = newbyte & 0b11101111;
                     }
                     else
                     {
-                        distance[0] = (byte)1;
+                        data[0] = (byte)1;
                         if (bios_ChangeKey)
                         {
                             newValue = newbyte & 0b11101111;
@@ -179,19 +179,19 @@ namespace OmApSvcBroker.CS
                             newValue = newbyte | 0b00010000;
                         }
                     }
-                    distance[1] = (byte)1;
-                    SetUEFIVariableEx("MsiDCVarData", "{DD96BAAF-145E-4F56-B1CF-193256298E99}", distance, sizereturn);
+                    data[1] = (byte)1;
+                    SetUEFIVariableEx("MsiDCVarData", "{DD96BAAF-145E-4F56-B1CF-193256298E99}", data, size);
                 }
                 else
                 {
                     if (isChangeKey)
                     {
-                        distance[0] = (byte)1;
+                        data[0] = (byte)1;
                         newValue = newbyte | 0b00010000;
                     }
                     else
                     {
-                        distance[0] = (byte)0;
+                        data[0] = (byte)0;
                         if (bios_ChangeKey)
                         {
                             newValue = newbyte | 0b00010000;
@@ -201,8 +201,8 @@ namespace OmApSvcBroker.CS
                             newValue = newbyte & 0b11101111;
                         }
                     }
-                    distance[1] = (byte)1;
-                    SetUEFIVariableEx("MsiDCVarData", "{DD96BAAF-145E-4F56-B1CF-193256298E99}", distance, sizereturn);
+                    data[1] = (byte)1;
+                    SetUEFIVariableEx("MsiDCVarData", "{DD96BAAF-145E-4F56-B1CF-193256298E99}", data, size);
                 }
                 if (!MainWindow.bool_SupportNewEC)
                 {
@@ -233,17 +233,17 @@ namespace OmApSvcBroker.CS
         internal static void Set_BIOS_Flag_Of_Tile(bool isChangeValue = false)
         {
 
-            byte[] distance = new byte[4096];
-            int sizereturn = GetUEFIVariableEx("MsiDCVarData", "{DD96BAAF-145E-4F56-B1CF-193256298E99}", distance);
+            byte[] data = new byte[4096];
+            int size = GetUEFIVariableEx("MsiDCVarData", "{DD96BAAF-145E-4F56-B1CF-193256298E99}", data);
             if (isChangeValue)
             {
-                distance[4] = (byte)3;
+                data[4] = (byte)3;
             }
             else
             {
-                distance[4] = (byte)2;
+                data[4] = (byte)2;
             }
-            SetUEFIVariableEx("MsiDCVarData", "{DD96BAAF-145E-4F56-B1CF-193256298E99}", distance, sizereturn);
+            SetUEFIVariableEx("MsiDCVarData", "{DD96BAAF-145E-4F56-B1CF-193256298E99}", data, size);
         }
 
         internal static void Set_BIOS_Flag_Of_New_GPU_Switch(int isChangeMode = 0)
@@ -426,20 +426,20 @@ namespace OmApSvcBroker.CS
                     SpinWait.SpinUntil(() => false, 1000);
                 }
             }
-            byte[] distance = new byte[4096];
-            int sizereturn = GetUEFIVariableEx("MsiDCVarData", "{DD96BAAF-145E-4F56-B1CF-193256298E99}", distance);
-            if (sizereturn != 0)
+            byte[] data = new byte[4096];
+            int size = GetUEFIVariableEx("MsiDCVarData", "{DD96BAAF-145E-4F56-B1CF-193256298E99}", data);
+            if (size != 0)
             {
                 if (isChangeLoacation)
                 {
-                    distance[3] = (byte)((int)distance[3] | 1);
+                    data[3] = (byte)((int)data[3] | 1);
                 }
                 else
                 {
-                    distance[3] = (byte)((int)distance[3] & 254);
+                    data[3] = (byte)((int)data[3] & 254);
                 }
 
-                SetUEFIVariableEx("MsiDCVarData", "{DD96BAAF-145E-4F56-B1CF-193256298E99}", distance, sizereturn);
+                SetUEFIVariableEx("MsiDCVarData", "{DD96BAAF-145E-4F56-B1CF-193256298E99}", data, size);
             }
         }
     }
