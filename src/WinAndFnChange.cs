@@ -64,7 +64,7 @@ namespace OmApSvcBroker.CS
 
                 if (data[1] == 0)
                 {
-                    data[1] = (byte)1;
+                    data[1] = 1;
                     SetUEFIVariableEx("MsiDCVarData", "{DD96BAAF-145E-4F56-B1CF-193256298E99}", data, size);
                 }
 
@@ -164,12 +164,12 @@ namespace OmApSvcBroker.CS
                 {
                     if (isChangeKey)
                     {
-                        data[0] = (byte)0;
+                        data[0] = 0;
                         newValue = newbyte & 0b11101111;
                     }
                     else
                     {
-                        data[0] = (byte)1;
+                        data[0] = 1;
                         if (bios_ChangeKey)
                         {
                             newValue = newbyte & 0b11101111;
@@ -179,19 +179,19 @@ namespace OmApSvcBroker.CS
                             newValue = newbyte | 0b00010000;
                         }
                     }
-                    data[1] = (byte)1;
+                    data[1] = 1;
                     SetUEFIVariableEx("MsiDCVarData", "{DD96BAAF-145E-4F56-B1CF-193256298E99}", data, size);
                 }
                 else
                 {
                     if (isChangeKey)
                     {
-                        data[0] = (byte)1;
+                        data[0] = 1;
                         newValue = newbyte | 0b00010000;
                     }
                     else
                     {
-                        data[0] = (byte)0;
+                        data[0] = 0;
                         if (bios_ChangeKey)
                         {
                             newValue = newbyte | 0b00010000;
@@ -201,7 +201,7 @@ namespace OmApSvcBroker.CS
                             newValue = newbyte & 0b11101111;
                         }
                     }
-                    data[1] = (byte)1;
+                    data[1] = 1;
                     SetUEFIVariableEx("MsiDCVarData", "{DD96BAAF-145E-4F56-B1CF-193256298E99}", data, size);
                 }
                 if (!MainWindow.bool_SupportNewEC)
@@ -237,11 +237,11 @@ namespace OmApSvcBroker.CS
             int size = GetUEFIVariableEx("MsiDCVarData", "{DD96BAAF-145E-4F56-B1CF-193256298E99}", data);
             if (isChangeValue)
             {
-                data[4] = (byte)3;
+                data[4] = 3;
             }
             else
             {
-                data[4] = (byte)2;
+                data[4] = 2;
             }
             SetUEFIVariableEx("MsiDCVarData", "{DD96BAAF-145E-4F56-B1CF-193256298E99}", data, size);
         }
@@ -432,11 +432,11 @@ namespace OmApSvcBroker.CS
             {
                 if (isChangeLoacation)
                 {
-                    data[3] = (byte)((int)data[3] | 1);
+                    data[3] = (byte)(data[3] | 1);
                 }
                 else
                 {
-                    data[3] = (byte)((int)data[3] & 254);
+                    data[3] = (byte)(data[3] & 254);
                 }
 
                 SetUEFIVariableEx("MsiDCVarData", "{DD96BAAF-145E-4F56-B1CF-193256298E99}", data, size);
@@ -614,7 +614,7 @@ namespace OmApSvcBroker.CS
                 }
                 catch (Exception ex)
                 {
-                    Cfunction.Log("[Error] WMI 2.0 Exception: " + ex.Message.ToString());
+                    Cfunction.Log("[Error] WMI 2.0 Exception: " + ex.Message);
                     Thread.Sleep(40);
                     Cfunction.Log("Reset status: " + CT.ToString() + "," + OnOff.ToString() + "," + int_value.ToString());
                     if (retry < 3)
@@ -783,7 +783,7 @@ namespace OmApSvcBroker.CS
                 }
                 catch (Exception ex)
                 {
-                    Cfunction.Log("[Error] SetWMIValue 1.0 Exception: " + ex.Message.ToString());
+                    Cfunction.Log("[Error] SetWMIValue 1.0 Exception: " + ex.Message);
                 }
             }
         }
@@ -840,7 +840,7 @@ namespace OmApSvcBroker.CS
             }
             catch (Exception ex)
             {
-                Cfunction.Log("[Error] LoadWMIValue 1.0 Exception: " + ex.Message.ToString());
+                Cfunction.Log("[Error] LoadWMIValue 1.0 Exception: " + ex.Message);
             }
             return _returnNum;
         }
