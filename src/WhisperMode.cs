@@ -44,7 +44,7 @@ namespace OmApSvcBroker.CS
                 if (wm2DataInfo.WM2splenable != WhisperModeEnable)
                 {
                     WhisperModeEnable = wm2DataInfo.WM2splenable;
-                    Cfunction.SetRegister(MainWindow.str__GeneralSetting_registry, "WhisperModeEnable", WhisperModeEnable == true ? "1" : "0");
+                    Cfunction.SetRegister(MainWindow.str__GeneralSetting_registry, "WhisperModeEnable", WhisperModeEnable ? "1" : "0");
                 }
                 return isWhisperMode;
             }
@@ -72,7 +72,7 @@ namespace OmApSvcBroker.CS
                 {
                     GetWhisperModeStatus(ref wm2DataInfo);
                     WhisperModeEnable = wm2DataInfo.WM2splenable;
-                    Cfunction.SetRegister(MainWindow.str__GeneralSetting_registry, "WhisperModeEnable", WhisperModeEnable == true ? "1" : "0");
+                    Cfunction.SetRegister(MainWindow.str__GeneralSetting_registry, "WhisperModeEnable", WhisperModeEnable ? "1" : "0");
 
                     if (Microsoft.Win32.Registry.GetValue(MainWindow.str__GeneralSetting_registry, "WhisperMode", null) != null)
                     {
@@ -165,7 +165,7 @@ namespace OmApSvcBroker.CS
 
         private void WatcherWhisperMode_EventArrived(object sender, EventArrivedEventArgs e)
         {
-            bool WM2EnableTemp = IsWhisperMode;
+            _ = IsWhisperMode;
         }
 
         public void Release()

@@ -137,7 +137,6 @@ namespace OmApSvcBroker.CS
                 }
             }
             //檢查EC Mem
-            BitArray Read_Flag_Of_WinAndFnKeyChange_Location = new BitArray(MSI_App_Service_ReadMemory(Flag_Of_WinAndFnKeyChange) ?? new byte[4]);//讀出該regsiter
             BitArray bits = new BitArray(MSI_App_Service_ReadMemory(Flag_Of_WinAndFnKeyChange) ?? new byte[4]);//讀出該regsiter
             return bits[4];//回傳第5個bit的值
         }
