@@ -87,13 +87,13 @@ namespace OmApSvcBroker.CS
                         Cfunction.Log("Not found register key: " + MainWindow.str__GeneralSetting_registry + ", WhisperMode");
                     }
 
-                    string romver = Microsoft.Win32.Registry.GetValue("HKEY_LOCAL_MACHINE\\HARDWARE\\DESCRIPTION\\System\\BIOS", "BaseBoardProduct", "").ToString();
+                    string baseBoardProduct = Microsoft.Win32.Registry.GetValue("HKEY_LOCAL_MACHINE\\HARDWARE\\DESCRIPTION\\System\\BIOS", "BaseBoardProduct", "").ToString();
 
-                    if (!string.IsNullOrEmpty(romver))
+                    if (!string.IsNullOrEmpty(baseBoardProduct))
                     {
-                        if (romver.Contains("15G") || romver.Contains("17N") || romver.Contains("157") || romver.Contains("15F2") || romver.Contains("15F3") || romver.Contains("15F4"))
+                        if (baseBoardProduct.Contains("15G") || baseBoardProduct.Contains("17N") || baseBoardProduct.Contains("157") || baseBoardProduct.Contains("15F2") || baseBoardProduct.Contains("15F3") || baseBoardProduct.Contains("15F4"))
                         {
-                            if (!romver.Contains("1571"))
+                            if (!baseBoardProduct.Contains("1571"))
                             {
                                 if (Microsoft.Win32.Registry.GetValue(MainWindow.str__UserScenario_registry, "Mode", null) != null)
                                 {
@@ -134,9 +134,9 @@ namespace OmApSvcBroker.CS
                 }
                 case "2":
                 {
-                    string romver = Microsoft.Win32.Registry.GetValue("HKEY_LOCAL_MACHINE\\HARDWARE\\DESCRIPTION\\System\\BIOS", "BaseBoardProduct", "").ToString();
+                    string baseBoardProduct = Microsoft.Win32.Registry.GetValue("HKEY_LOCAL_MACHINE\\HARDWARE\\DESCRIPTION\\System\\BIOS", "BaseBoardProduct", "").ToString();
 
-                    if (!string.IsNullOrEmpty(romver) && romver.Contains("14K1"))
+                    if (!string.IsNullOrEmpty(baseBoardProduct) && baseBoardProduct.Contains("14K1"))
                     {
                         SetWhisperModeStatus(false, (int)WM2.Level2, 60);
                     }

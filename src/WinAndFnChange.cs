@@ -245,11 +245,11 @@ namespace OmApSvcBroker.CS
             SetUEFIVariableEx("MsiDCVarData", "{DD96BAAF-145E-4F56-B1CF-193256298E99}", data, size);
         }
 
-        internal static void Set_BIOS_Flag_Of_New_GPU_Switch(int isChangeMode = 0)
+        internal static void Set_BIOS_Flag_Of_New_GPU_Switch(int mode = 0)
         {
             byte[] data = new byte[4096];
             int size = GetUEFIVariableEx("MsiDCVarData", "{DD96BAAF-145E-4F56-B1CF-193256298E99}", data);
-            switch (isChangeMode)
+            switch (mode)
             {
                 case 0:
                     {
