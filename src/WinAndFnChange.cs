@@ -379,7 +379,7 @@ namespace OmApSvcBroker.CS
         {
             UInt32 ECData = MSI_App_Service_ReadMemoryEC(0xFC00082C);
 
-            ECData = isChangeValue ? ECData | 0x01 : ECData & 0xFE;
+            ECData = isChangeValue ? ECData | 0x01 : ECData & ~1u;
             MSI_App_Service_WriteMemory(0xFC00082C, ECData);
         }
 
